@@ -1,0 +1,25 @@
+using System.Runtime.InteropServices;
+
+namespace COMServer
+{
+    /// <summary>
+    /// The interface GUID is its COM identity; changing it breaks clients already bound to it.
+    /// </summary>
+    [ComVisible(true),
+       Guid("58B632BA-291D-42CC-B9F4-A8E917D58E54"),
+       InterfaceType(ComInterfaceType.InterfaceIsIUnknown),
+       TypeLibType(TypeLibTypeFlags.FAppObject | TypeLibTypeFlags.FCanCreate | TypeLibTypeFlags.FLicensed |
+                   TypeLibTypeFlags.FPreDeclId | TypeLibTypeFlags.FControl | TypeLibTypeFlags.FDual)]
+    public interface ICOMVerify : IDispatch, ICustomQueryInterface
+    {
+        public const int VerifyDispId = 123;
+
+        /// <summary>
+        /// DispId 123 is the id late-bound callers use, so it must stay fixed. ADenyReason and
+        /// AErrorMessage are passed by reference to return text.
+        /// </summary>
+        [DispId(VerifyDispId)]
+        [return: MarshalAs(UnmanagedType.SysInt)]
+        int Verify(string AIdentifier, int? ATimeOut, string AReaderName, int? ATypeInquery, ref string ADenyReason, ref string AErrorMessage);
+    }
+}
