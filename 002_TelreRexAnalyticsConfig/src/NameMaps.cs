@@ -232,6 +232,79 @@ namespace TelreRex.Analytics.Config
             => NameMap.TryGetValue( name, out type );
     }
 
+    /// <summary>
+    /// Reading side of the tag converters: the tag names the type to create and the rest of the
+    /// object fills it. A missing or unknown tag reads as null, as bad input does in the other
+    /// converters.
+    /// </summary>
+    internal static class TaggedObject
+    {
+        public delegate bool TypeLookup( string name, out Type type );
+
+        public static object Read( JsonReader reader, JsonSerializer serializer, string propertyName,
+            TypeLookup tryGetType )
+        {
+            if (reader.TokenType == JsonToken.Null)
+                return null;
+
+            JObject json = JObject.Load( reader );
+            if (!(json[ propertyName ] is JValue { Value: string name }) || !tryGetType( name, out Type type ))
+                return null;
+
+            // The tag itself matches no member and is skipped while populating.
+            object value = Activator.CreateInstance( type );
+            serializer.Populate( json.CreateReader(), value );
+            return value;
+        }
+    }
+
+    /// <summary>
+    /// Only the base type is read here; a concrete type matches the write converter that follows in
+    /// the list, which tags it on writing.
+    /// </summary>
+    internal class DetectorTypesReadConverter
+        : JsonConverter
+    {
+        public override bool CanConvert( Type objectType ) => objectType == typeof( DetectorSettings );
+
+        public override object ReadJson( JsonReader reader, Type objectType, object existingValue,
+            JsonSerializer serializer )
+            => TaggedObject.Read( reader, serializer, DetectorName.PropertyName, DetectorName.TryGetType );
+
+        public override void WriteJson( JsonWriter writer, object value, JsonSerializer serializer )
+            => throw new NotSupportedException();
+
+        public override bool CanWrite { get; } = false;
+    }
+    internal class AutomationTriggerReadConverter
+        : JsonConverter
+    {
+        public override bool CanConvert( Type objectType ) => objectType == typeof( IAutomationTrigger );
+
+        public override object ReadJson( JsonReader reader, Type objectType, object existingValue,
+            JsonSerializer serializer )
+            => TaggedObject.Read( reader, serializer, TriggerName.PropertyName, TriggerName.TryGetType );
+
+        public override void WriteJson( JsonWriter writer, object value, JsonSerializer serializer )
+            => throw new NotSupportedException();
+
+        public override bool CanWrite { get; } = false;
+    }
+    internal class AutomationActionReadConverter
+        : JsonConverter
+    {
+        public override bool CanConvert( Type objectType ) => objectType == typeof( IAutomationAction );
+
+        public override object ReadJson( JsonReader reader, Type objectType, object existingValue,
+            JsonSerializer serializer )
+            => TaggedObject.Read( reader, serializer, ActionName.PropertyName, ActionName.TryGetType );
+
+        public override void WriteJson( JsonWriter writer, object value, JsonSerializer serializer )
+            => throw new NotSupportedException();
+
+        public override bool CanWrite { get; } = false;
+    }
+
     //allows to apply saved detector types when upgrade TelreRex.Analytics.Core
     internal class DetectorTypesWriteConverter
         : JsonConverter

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace PercoIntegrationGUI
+{
+    public partial class App : Application
+    {
+    }
+}
