@@ -90,6 +90,19 @@ namespace PercoIntegration.Tests
             Assert.True(configuration.GetCurrentConfigClone().Channels[1].Source.VirtualTest);
         }
 
+        [Fact]
+        public void AnalyticsConfigurationLoadsAnExistingFileOnly()
+        {
+            using var home = new TempHome();
+            var file = Path.Combine(home.Path, "analytics.json");
+            File.WriteAllText(file, "{ \"Channels\": { \"4\": { \"Detectors\": [ { \"DetectorType\": \"Face\" } ] } } }");
+
+            var configuration = new PercoIntegration.Configuration.AnalyticsConfiguration(file);
+
+            Assert.IsType<FaceDetectorSettings>(Assert.Single(configuration.CurrentConfiguration.Channels[4].Detectors));
+            Assert.Throws<ArgumentException>(() => new PercoIntegration.Configuration.AnalyticsConfiguration(Path.Combine(home.Path, "none.json")));
+        }
+
         private static T RoundTrip<T>(T value, JsonConverter converter) =>
             JsonConvert.DeserializeObject<T>(JsonConvert.SerializeObject(value, converter), converter);
 

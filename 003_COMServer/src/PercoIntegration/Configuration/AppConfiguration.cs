@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
 using Microsoft.Extensions.Logging;
+using TelreRex.Analytics.Config;
 
 namespace PercoIntegration.Configuration
 {

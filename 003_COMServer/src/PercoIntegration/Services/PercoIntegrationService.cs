@@ -75,7 +75,7 @@ namespace PercoIntegration.Services
         {
             var newConfig = ConfigurationManager.GetCurrentConfigClone();
 
-            newConfig.AnalyticServer = new AnalyticServerSettings(settings.AnalyticServer.Host, settings.AnalyticServer.Port, settings.AnalyticServer.Login, settings.AnalyticServer.Password);
+            newConfig.AnalyticServer = new PercoIntegration.Configuration.AnalyticServerSettings(settings.AnalyticServer.Host, settings.AnalyticServer.Port, settings.AnalyticServer.Login, settings.AnalyticServer.Password);
             newConfig.PercoIntegration = new PercoIntegration.Configuration.PercoIntegration(settings.PercoIntegration.Host, settings.PercoIntegration.Port, settings.PercoIntegration.Username, settings.PercoIntegration.Password);
             newConfig.ChannelBinder = settings.ChannelBinder.Select(x => new PercoIntegration.Configuration.ChannelBinder
             {

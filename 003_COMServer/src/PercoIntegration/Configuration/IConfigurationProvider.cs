@@ -1,0 +1,7 @@
+namespace PercoIntegration.Configuration
+{
+    public interface IConfigurationProvider
+    {
+        ServerConfig CurrentConfiguration { get; }
+    }
+}
