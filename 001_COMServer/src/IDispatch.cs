@@ -51,7 +51,7 @@ namespace COMServer.Analytics.AnalyticServer {
         Task<bool> ConnectAsync(CancellationToken cancellationToken);
         event EventHandler Disconnected;
         event EventHandler Connected;
-        event EventHandler<VelvivikEvent> OnEvent;
+        event EventHandler<PercoEvent> OnEvent;
         void Disconnect();
         Task<TelreRex.Analytics.SDK.PersonData> GetPerson(string personID);
     }

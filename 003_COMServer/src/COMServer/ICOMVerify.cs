@@ -2,15 +2,21 @@ using System.Runtime.InteropServices;
 
 namespace COMServer
 {
-    [ComVisible(true)]
-    [InterfaceType(ComInterfaceType.InterfaceIsDual)]
-    [Guid("83971152-8ECF-42BA-9E3C-D8FA21399E76")]
-    public interface ICOMVerify
+    [
+        ComVisible(true),
+        Guid("58B632BA-291D-42CC-B9F4-A8E917D58E54"),
+        InterfaceType(ComInterfaceType.InterfaceIsIUnknown),
+        TypeLibType(0x6F)
+    ]
+    public interface ICOMVerify : IDispatch, ICustomQueryInterface
     {
+        public const int VerifyDispId = 123;
+
         /// <summary>
         /// GetIDsOfNames in COMVerify hardcodes 123 for Verify, so change both together.
         /// </summary>
-        [DispId(123)]
+        [DispId(VerifyDispId)]
+        [return: MarshalAs(UnmanagedType.SysInt)]
         int Verify(string AIdentifier, int? ATimeOut, string AReaderName, int? ATypeInquery,
             ref string ADenyReason, ref string AErrorMessage);
     }

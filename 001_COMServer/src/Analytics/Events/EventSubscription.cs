@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
-using COMServer.Utils;
 using TelreRex.Analytics.SDK;
 
 namespace COMServer.Analytics.Events
@@ -13,14 +12,14 @@ namespace COMServer.Analytics.Events
         private const int Capacity = 100;
         private readonly CancellationToken _ct;
         private readonly CancellationTokenSource _cts;
-        private readonly Channel<VelvivikEvent> _channel;
+        private readonly Channel<PercoEvent> _channel;
         private readonly Action<EventSubscription> _onDispose;
         private int _eventCount = 0;
 
         public EventSubscription(Action<EventSubscription> onDispose)
         {
             _cts = new CancellationTokenSource();
-            _channel = Channel.CreateBounded<VelvivikEvent>(new BoundedChannelOptions(Capacity)
+            _channel = Channel.CreateBounded<PercoEvent>(new BoundedChannelOptions(Capacity)
             {
                 AllowSynchronousContinuations = false,
                 SingleReader = true,
@@ -43,19 +42,19 @@ namespace COMServer.Analytics.Events
         /// An event that arrives while the queue holds 100 items is dropped and false is returned,
         /// because TryWrite does not wait; it still counts as activity for the timeout.
         /// </summary>
-        public bool OnEventReceived(VelvivikEvent @event)
+        public bool OnEventReceived(PercoEvent @event)
         {
             Interlocked.Increment(ref _eventCount);
             return _channel.Writer.TryWrite(@event);
         }
 
         /// <returns>следующее событие, полученное каналом с ID channelID, или null по таймауту</returns>
-        public async Task<VelvivikEvent> Events(int? channelID, CancellationToken cancellationToken)
+        public async Task<PercoEvent> Events(int? channelID, CancellationToken cancellationToken)
         {
             // A null item is the inactivity signal and is returned as null. Events for other
             // channels are read and discarded, so they never reach a later call.
             while (await _channel.Reader.WaitToReadAsync(cancellationToken).ConfigureAwait(false))
-                while (_channel.Reader.TryRead(out VelvivikEvent? @event))
+                while (_channel.Reader.TryRead(out PercoEvent? @event))
                     if (@event is null) return null;
                     else if (@event.ChannelId == channelID) return @event;
 

@@ -12,7 +12,7 @@ namespace COMServer.Analytics.Events
         /// <summary>
         /// Processes event.
         /// </summary>
-        void Process(VelvivikEvent @event);
+        void Process(PercoEvent @event);
         /// <summary>
         /// Waits for event.
         /// </summary>
@@ -20,7 +20,7 @@ namespace COMServer.Analytics.Events
         /// <param name="timeout">A timeout to wait.</param>
         /// <param name="cancellationToken">A token to cancell operation.</param>
         /// <returns>An event or if the method time out a null value.</returns>
-        Task<VelvivikEvent> Observe(int? channelID, TimeSpan timeout, CancellationToken cancellationToken);
+        Task<PercoEvent> Observe(int? channelID, TimeSpan timeout, CancellationToken cancellationToken);
     }
 
     /// <summary>
@@ -32,6 +32,6 @@ namespace COMServer.Analytics.Events
         /// Handles event.
         /// </summary>
         /// <returns>True if the event has been handled otherwise false.</returns>
-        bool OnEventReceived(VelvivikEvent @event);
+        bool OnEventReceived(PercoEvent @event);
     }
 }

@@ -43,8 +43,9 @@ namespace COMServer.Analytics.AnalyticServer
             Marker = marker ?? throw new ArgumentNullException(nameof(marker));
             Credential = credential ?? throw new ArgumentNullException(nameof(credential));
             // Not awaited, and it runs before ServerParameter is set; connection failures only
-            // yield false.
+            // yield false. The health check runs until Disconnect cancels LifeTime.
             ConnectAsync(CancellationToken);
+            CheckActiveConnectionAsync(LifeTime.Token);
             // ServerParameter is used by GetPerson, so GetPerson must not run before construction
             // finishes.
             ServerParameter = Setup();
