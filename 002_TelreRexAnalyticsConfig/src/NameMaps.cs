@@ -235,20 +235,35 @@ namespace TelreRex.Analytics.Config
     /// <summary>
     /// Reading side of the tag converters: the tag names the type to create and the rest of the
     /// object fills it. A missing or unknown tag reads as null, as bad input does in the other
-    /// converters.
+    /// converters. Only the base type is read here; a concrete type matches the write converter
+    /// that follows in the list, which tags it on writing.
     /// </summary>
-    internal static class TaggedObject
+    internal abstract class TaggedReadConverter
+        : JsonConverter
     {
-        public delegate bool TypeLookup( string name, out Type type );
+        protected delegate bool TypeLookup( string name, out Type type );
 
-        public static object Read( JsonReader reader, JsonSerializer serializer, string propertyName,
-            TypeLookup tryGetType )
+        private readonly Type _baseType;
+        private readonly string _propertyName;
+        private readonly TypeLookup _tryGetType;
+
+        protected TaggedReadConverter( Type baseType, string propertyName, TypeLookup tryGetType )
+        {
+            _baseType = baseType;
+            _propertyName = propertyName;
+            _tryGetType = tryGetType;
+        }
+
+        public override bool CanConvert( Type objectType ) => objectType == _baseType;
+
+        public override object ReadJson( JsonReader reader, Type objectType, object existingValue,
+            JsonSerializer serializer )
         {
             if (reader.TokenType == JsonToken.Null)
                 return null;
 
             JObject json = JObject.Load( reader );
-            if (!(json[ propertyName ] is JValue { Value: string name }) || !tryGetType( name, out Type type ))
+            if (!(json[ _propertyName ] is JValue { Value: string name }) || !_tryGetType( name, out Type type ))
                 return null;
 
             // The tag itself matches no member and is skipped while populating.
@@ -256,53 +271,29 @@ namespace TelreRex.Analytics.Config
             serializer.Populate( json.CreateReader(), value );
             return value;
         }
-    }
-
-    /// <summary>
-    /// Only the base type is read here; a concrete type matches the write converter that follows in
-    /// the list, which tags it on writing.
-    /// </summary>
-    internal class DetectorTypesReadConverter
-        : JsonConverter
-    {
-        public override bool CanConvert( Type objectType ) => objectType == typeof( DetectorSettings );
-
-        public override object ReadJson( JsonReader reader, Type objectType, object existingValue,
-            JsonSerializer serializer )
-            => TaggedObject.Read( reader, serializer, DetectorName.PropertyName, DetectorName.TryGetType );
 
         public override void WriteJson( JsonWriter writer, object value, JsonSerializer serializer )
             => throw new NotSupportedException();
 
         public override bool CanWrite { get; } = false;
+    }
+    internal class DetectorTypesReadConverter
+        : TaggedReadConverter
+    {
+        public DetectorTypesReadConverter()
+            : base( typeof( DetectorSettings ), DetectorName.PropertyName, DetectorName.TryGetType ) {}
     }
     internal class AutomationTriggerReadConverter
-        : JsonConverter
+        : TaggedReadConverter
     {
-        public override bool CanConvert( Type objectType ) => objectType == typeof( IAutomationTrigger );
-
-        public override object ReadJson( JsonReader reader, Type objectType, object existingValue,
-            JsonSerializer serializer )
-            => TaggedObject.Read( reader, serializer, TriggerName.PropertyName, TriggerName.TryGetType );
-
-        public override void WriteJson( JsonWriter writer, object value, JsonSerializer serializer )
-            => throw new NotSupportedException();
-
-        public override bool CanWrite { get; } = false;
+        public AutomationTriggerReadConverter()
+            : base( typeof( IAutomationTrigger ), TriggerName.PropertyName, TriggerName.TryGetType ) {}
     }
     internal class AutomationActionReadConverter
-        : JsonConverter
+        : TaggedReadConverter
     {
-        public override bool CanConvert( Type objectType ) => objectType == typeof( IAutomationAction );
-
-        public override object ReadJson( JsonReader reader, Type objectType, object existingValue,
-            JsonSerializer serializer )
-            => TaggedObject.Read( reader, serializer, ActionName.PropertyName, ActionName.TryGetType );
-
-        public override void WriteJson( JsonWriter writer, object value, JsonSerializer serializer )
-            => throw new NotSupportedException();
-
-        public override bool CanWrite { get; } = false;
+        public AutomationActionReadConverter()
+            : base( typeof( IAutomationAction ), ActionName.PropertyName, ActionName.TryGetType ) {}
     }
 
     //allows to apply saved detector types when upgrade TelreRex.Analytics.Core
