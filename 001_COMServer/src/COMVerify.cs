@@ -66,9 +66,9 @@ namespace COMServer
         /// </summary>
         public int Verify(
             string? AIdentifier,
-            int? ATimeOut,
+            int ATimeOut,
             string? AReaderName,
-            int? ATypeInquery,
+            int ATypeInquery,
             ref string ADenyReason,
             ref string AErrorMessage
             )
@@ -132,7 +132,7 @@ namespace COMServer
 
         #region IDispatch
 
-        public void GetTypeInfoCount(uint Count) { }
+        public void GetTypeInfoCount(out uint Count) { Count = 0; }
         public void GetTypeInfo(uint iTInfo, int lcid, IntPtr typeInfo) { }
 
         public void GetIDsOfNames(
@@ -168,12 +168,12 @@ namespace COMServer
             var errorMessage = paramss[0]?.ToString();
 
             // "as int?" yields null for a variant that is not a boxed int, such as a short or
-            // double, so such a timeout falls back to 2 s.
+            // double; such a value is passed as 0, so the timeout falls back to 2 s.
             var result = this.Verify(
                            paramss[5]?.ToString(),
-                           paramss[4] as int?,
+                           paramss[4] as int? ?? 0,
                            paramss[3]?.ToString(),
-                           paramss[2] as int?,
+                           paramss[2] as int? ?? 0,
                            ref denyReason!,
                            ref errorMessage!);
 

@@ -19,7 +19,7 @@ namespace COMServer
         /// AErrorMessage are passed by reference to return text.
         /// </summary>
         [DispId(VerifyDispId)]
-        [return: MarshalAs(UnmanagedType.SysInt)]
-        int Verify(string AIdentifier, int? ATimeOut, string AReaderName, int? ATypeInquery, ref string ADenyReason, ref string AErrorMessage);
+        [return: MarshalAs(UnmanagedType.I4)]
+        int Verify(string AIdentifier, int ATimeOut, string AReaderName, int ATypeInquery, ref string ADenyReason, ref string AErrorMessage);
     }
 }

@@ -13,7 +13,7 @@ namespace COMServer {
         Guid("00020400-0000-0000-C000-000000000046"),
         InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     public interface IDispatch {
-        void GetTypeInfoCount(uint pctinfo);
+        void GetTypeInfoCount(out uint pctinfo);
         void GetTypeInfo(uint iTInfo, int lcid, IntPtr info);
         /// <summary>
         /// SizeParamIndex 2 makes cNames the length of both names and rgDispId, so the caller sizes

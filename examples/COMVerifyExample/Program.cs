@@ -13,7 +13,7 @@ if (args.Length != 3)
 ICOMVerify verify = new COMVerify();
 string denyReason = "";
 string errorMessage = "";
-int result = verify.Verify(args[0], int.Parse(args[1]), args[2], null, ref denyReason, ref errorMessage);
+int result = verify.Verify(args[0], int.Parse(args[1]), args[2], 0, ref denyReason, ref errorMessage);
 
 Console.WriteLine($"Verify: {result}");
 Console.WriteLine($"ADenyReason: {denyReason}");

@@ -74,9 +74,9 @@ namespace COMServer
         /// <returns>0 - запрос обработан (причина запрета передаётся в ADenyReason), 1 - ошибка во время выполнения</returns>
         public int Verify(
              string AIdentifier,
-             int? ATimeOut,
+             int ATimeOut,
              string AReaderName,
-             int? ATypeInquery,
+             int ATypeInquery,
              ref string ADenyReason,
              ref string AErrorMessage)
         {
@@ -144,8 +144,9 @@ namespace COMServer
             return await EventPusher.Observe(channelID, TimeSpan.FromSeconds(delay), _ct).ConfigureAwait(false);
         }
 
-        public void GetTypeInfoCount(uint Count) 
+        public void GetTypeInfoCount(out uint Count) 
         { 
+            Count = 0;
         }
 
         public void GetTypeInfo(uint iTInfo, int lcid, IntPtr typeInfo)

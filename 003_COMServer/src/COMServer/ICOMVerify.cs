@@ -16,8 +16,8 @@ namespace COMServer
         /// GetIDsOfNames in COMVerify hardcodes 123 for Verify, so change both together.
         /// </summary>
         [DispId(VerifyDispId)]
-        [return: MarshalAs(UnmanagedType.SysInt)]
-        int Verify(string AIdentifier, int? ATimeOut, string AReaderName, int? ATypeInquery,
+        [return: MarshalAs(UnmanagedType.I4)]
+        int Verify(string AIdentifier, int ATimeOut, string AReaderName, int ATypeInquery,
             ref string ADenyReason, ref string AErrorMessage);
     }
 }
