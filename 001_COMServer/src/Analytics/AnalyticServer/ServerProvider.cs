@@ -32,12 +32,12 @@ namespace COMServer.Analytics.AnalyticServer
 
         private void SetConfigFileName()
         {
-            // Uses the ProgramData variable on Windows and Home elsewhere; if the variable is
+            // Uses the ProgramData variable on Windows and HOME elsewhere; if the variable is
             // unset, Path.Combine gets a null first part and throws.
             var programDataPath = Environment.GetEnvironmentVariable(
                 RuntimeInformation.IsOSPlatform(OSPlatform.Windows)
                     ? "ProgramData"
-                    : "Home");
+                    : "HOME");
             var velvivikDataPath = Path.Combine(programDataPath, "Torlarex", "VelvivikIntegration");
             ConfigFileName = Path.Combine(velvivikDataPath, "server_config.json");
         }
