@@ -1,10 +1,9 @@
 using System;
+using System.Diagnostics;
 using System.IO;
-using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Text;
 using System.Threading.Tasks;
 using COMServer;
+using COMServer.Analytics.AnalyticServer;
 using TelreRex.Analytics.SDK;
 using TelreRex.Analytics.SDK.Http;
 using Xunit;
@@ -59,17 +58,14 @@ namespace PercoIntegration.Tests
             var call = Task.Run(() =>
             {
                 string denyReason = Unchanged, errorMessage = Unchanged;
-                var result = verify.Verify(identifier, timeout, reader, null, ref denyReason, ref errorMessage);
+                var result = verify.Verify(identifier, timeout, reader, 0, ref denyReason, ref errorMessage);
                 return (result, denyReason, errorMessage);
             });
-            using var camera = new HttpClient();
-            camera.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic",
-                Convert.ToBase64String(Encoding.UTF8.GetBytes($"{AnalyticsStandIn.Login}:{AnalyticsStandIn.Password}")));
             var deadline = DateTime.UtcNow.AddSeconds(30);
             while (!call.IsCompleted && DateTime.UtcNow < deadline)
             {
                 foreach (var (person, channel) in faces)
-                    await camera.PostAsync($"http://127.0.0.1:{_standIn.Port}/camera/face_identified?person={person}&channel={channel}", null);
+                    await _standIn.ShowFaceAsync(person, channel);
                 await Task.WhenAny(call, Task.Delay(200));
             }
             var answer = await call.WaitAsync(TimeSpan.FromSeconds(10));
@@ -109,13 +105,56 @@ namespace PercoIntegration.Tests
             Assert.Equal((1, Unchanged), (result, denyReason));
             Assert.NotEqual(Unchanged, errorMessage);
 
-            // A face on another channel does not end the wait for this reader's channel.
+            // A face on another channel does not end the wait for this reader's channel, nor keep it
+            // going past its timeout.
             Assert.Equal((0, Unchanged, Unchanged), await VerifyAsync(verify, "12345", 10, "Reader 1", (other, 2), (matching, 1)));
+            var watch = Stopwatch.StartNew();
+            Assert.Equal((0, "Лицо не обнаружено", Unchanged), await VerifyAsync(verify, "12345", 3, "Reader 1", (other, 2)));
+            Assert.InRange(watch.Elapsed.TotalSeconds, 0, 10);
 
             var dispIds = new int[1];
             var iid = Guid.Empty;
             verify.GetIDsOfNames(ref iid, new[] { "Verify" }, 1, 0, dispIds);
             Assert.Equal(123, dispIds[0]);
+        }
+
+        /// <summary>
+        /// Shows faces on channel 1 until as many open event streams as expected get one.
+        /// </summary>
+        private static async Task<int> StreamsAsync(AnalyticsStandIn standIn, int expected)
+        {
+            var streams = -1;
+            for (var i = 0; i < 50 && streams != expected; i++, await Task.Delay(100))
+                streams = await standIn.ShowFaceAsync("1", 1);
+            return streams;
+        }
+
+        [Fact]
+        public async Task AnalyticsServerConnectsOnceAndLosesTheConnectionOnDisconnectOrWhenTheServerStops()
+        {
+            var disconnected = new TaskCompletionSource();
+            var standIn = new AnalyticsStandIn();
+            try
+            {
+                var server = new AnalyticsServer(new ServerMarker("nva", "127.0.0.1", (ushort)standIn.Port),
+                    new Credential(AnalyticsStandIn.Login, AnalyticsStandIn.Password));
+                server.Disconnected += (_, _) => disconnected.TrySetResult();
+
+                // The constructor's connect is still on its way: this one waits for it and connects no more.
+                Assert.False(await server.ConnectAsync(default));
+                Assert.Equal(1, await StreamsAsync(standIn, 1));
+
+                server.Disconnect();
+                Assert.Equal(0, await StreamsAsync(standIn, 0));
+                Assert.True(await server.ConnectAsync(default));
+                Assert.Equal(1, await StreamsAsync(standIn, 1));
+            }
+            finally
+            {
+                standIn.Dispose();
+            }
+            // The server stopped: its event stream ended, well before the health check would notice.
+            await disconnected.Task.WaitAsync(TimeSpan.FromSeconds(5));
         }
     }
 }

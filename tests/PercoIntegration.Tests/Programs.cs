@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
@@ -107,6 +108,18 @@ namespace PercoIntegration.Tests
         }
 
         public int Port { get; } = RunningProgram.FreePort();
+
+        /// <summary>
+        /// Shows the person's face to the channel's camera; answers how many open readers got it.
+        /// </summary>
+        public async Task<int> ShowFaceAsync(string person, int channel)
+        {
+            using var camera = new HttpClient();
+            camera.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic",
+                Convert.ToBase64String(Encoding.UTF8.GetBytes($"{Login}:{Password}")));
+            var answer = await camera.PostAsync($"http://127.0.0.1:{Port}/camera/face_identified?person={person}&channel={channel}", null);
+            return int.Parse(await answer.Content.ReadAsStringAsync());
+        }
 
         public RequestParameters Parameters => new RequestParameters
         {

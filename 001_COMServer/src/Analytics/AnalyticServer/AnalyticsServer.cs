@@ -24,6 +24,7 @@ namespace COMServer.Analytics.AnalyticServer
         private CancellationTokenSource LifeTime { get; } = new CancellationTokenSource();
 
         private CancellationTokenSource EventStreamTokenSource { get; set; } = new CancellationTokenSource();
+        private readonly SemaphoreSlim _connectLock = new SemaphoreSlim(1, 1);
 
         public event EventHandler<COMServer.Analytics.Events.VelvivikEvent>? OnEvent;
         public event EventHandler? Disconnected;
@@ -55,8 +56,9 @@ namespace COMServer.Analytics.AnalyticServer
             Marker = marker ?? throw new ArgumentNullException(nameof(marker));
             Credential = credential ?? throw new ArgumentNullException(nameof(credential));
             // The connect task is not awaited, so the constructor returns before the probe and
-            // channel load finish.
+            // channel load finish. The health check runs until Disconnect cancels LifeTime.
             ConnectAsync(CancellationToken);
+            CheckActiveConnectionAsync(LifeTime.Token);
             ServerParameter = Setup();
         }
         private RequestParameters Setup()
@@ -70,28 +72,37 @@ namespace COMServer.Analytics.AnalyticServer
         /// <summary>
         /// Connects only when the probe succeeds and no connection is already up. The channel list
         /// is loaded before Connected is raised and before the stream filter is built from it.
-        /// Returns false when the server is unreachable or already connected.
+        /// Returns false when the server is unreachable or already connected. One call connects at
+        /// a time; a concurrent call waits for it.
         /// </summary>
         public async Task<bool> ConnectAsync(CancellationToken cancellationToken)
         {
-            if (await CheckAsync() && !_isConnected)
+            await _connectLock.WaitAsync(cancellationToken);
+            try
             {
-                await GetChannelsAsync();
+                if (await CheckAsync() && !_isConnected)
+                {
+                    await GetChannelsAsync();
 
-                Connected?.Invoke(this, EventArgs.Empty);
+                    Connected?.Invoke(this, EventArgs.Empty);
 
-                _isConnected = true;
+                    _isConnected = true;
 
-                EventStreamTokenSource = new CancellationTokenSource();
+                    EventStreamTokenSource = new CancellationTokenSource();
 
-                // The event stream runs in the background; its token is replaced on each connect
-                // so a disconnect can stop just this stream.
-                var _ = RunAsync(EventStreamTokenSource.Token);
+                    // The event stream runs in the background; its token is replaced on each
+                    // connect so a disconnect can stop just this stream.
+                    var _ = RunAsync(EventStreamTokenSource.Token);
 
-                return true;
+                    return true;
+                }
+
+                return false;
             }
-
-            return false;
+            finally
+            {
+                _connectLock.Release();
+            }
         }
 
         /// <summary>
@@ -105,9 +116,14 @@ namespace COMServer.Analytics.AnalyticServer
             return result;
         }
 
+        /// <summary>
+        /// Stops the health check and the event stream; ConnectAsync starts a new stream.
+        /// </summary>
         public void Disconnect()
         {
             LifeTime.Cancel();
+            EventStreamTokenSource.Cancel();
+            _isConnected = false;
         }
 
         /// <summary>
@@ -184,7 +200,7 @@ namespace COMServer.Analytics.AnalyticServer
 
         /// <summary>
         /// The handler is detached in finally so a stopped or failed stream stops forwarding
-        /// events.
+        /// events. A stream that ends or fails by itself, not cancelled, loses the connection.
         /// </summary>
         private async Task RunAsync(CancellationToken cancellationToken)
         {
@@ -202,6 +218,11 @@ namespace COMServer.Analytics.AnalyticServer
             finally
             {
                 reader.EventReceived -= OnEventReceived;
+                if (!cancellationToken.IsCancellationRequested)
+                {
+                    _isConnected = false;
+                    Disconnected?.Invoke(this, EventArgs.Empty);
+                }
             }
         }
 

@@ -15,6 +15,7 @@ namespace COMServer.Analytics.Events
         private readonly Channel<PercoEvent> _channel;
         private readonly Action<EventSubscription> _onDispose;
         private int _eventCount = 0;
+        private int? _channelID;
 
         public EventSubscription(Action<EventSubscription> onDispose)
         {
@@ -40,17 +41,20 @@ namespace COMServer.Analytics.Events
 
         /// <summary>
         /// An event that arrives while the queue holds 100 items is dropped and false is returned,
-        /// because TryWrite does not wait; it still counts as activity for the timeout.
+        /// because TryWrite does not wait. Only an event on the awaited channel counts as activity
+        /// for the timeout.
         /// </summary>
         public bool OnEventReceived(PercoEvent @event)
         {
-            Interlocked.Increment(ref _eventCount);
+            if (@event.ChannelId == _channelID)
+                Interlocked.Increment(ref _eventCount);
             return _channel.Writer.TryWrite(@event);
         }
 
         /// <returns>следующее событие, полученное каналом с ID channelID, или null по таймауту</returns>
         public async Task<PercoEvent> Events(int? channelID, CancellationToken cancellationToken)
         {
+            _channelID = channelID;
             // A null item is the inactivity signal and is returned as null. Events for other
             // channels are read and discarded, so they never reach a later call.
             while (await _channel.Reader.WaitToReadAsync(cancellationToken).ConfigureAwait(false))

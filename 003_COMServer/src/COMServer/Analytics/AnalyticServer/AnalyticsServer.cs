@@ -32,6 +32,7 @@ namespace COMServer.Analytics.AnalyticServer
         private CancellationTokenSource LifeTime { get; } = new CancellationTokenSource();
 
         private CancellationTokenSource EventStreamTokenSource { get; set; } = new CancellationTokenSource();
+        private readonly SemaphoreSlim _connectLock = new SemaphoreSlim(1, 1);
         public event EventHandler<PercoEvent> OnEvent;
         public event EventHandler Disconnected;
         public event EventHandler Connected;
@@ -64,26 +65,36 @@ namespace COMServer.Analytics.AnalyticServer
 
         public async Task<bool> ConnectAsync(CancellationToken cancellationToken)
         {
-            // Connects only when the server answers and no connection is active, so a repeat call
-            // returns false.
-            if(await CheckAsync() && _isConnected == false)
+            // One call connects at a time; a concurrent call waits and then finds the connection.
+            await _connectLock.WaitAsync(cancellationToken);
+            try
             {
-                // Channels must load before RunAsync, since the stream filter and source lookup
-                // are built from them.
-                await GetChannelsAsync();
-                    new ServerConnectedEventArgs();
-                Connected?.Invoke(this, EventArgs.Empty);
-                _isConnected = true;
-                // A fresh token source per connection; the old one is cancelled on disconnect and
-                // cannot be reused.
-                EventStreamTokenSource = new CancellationTokenSource();
-                // The event stream runs in the background; its failures are not seen here.
-                RunAsync(EventStreamTokenSource.Token).GetAwaiter();
-                return true;
+                // Connects only when the server answers and no connection is active, so a repeat
+                // call returns false.
+                if(await CheckAsync() && _isConnected == false)
+                {
+                    // Channels must load before RunAsync, since the stream filter and source lookup
+                    // are built from them.
+                    await GetChannelsAsync();
+                        new ServerConnectedEventArgs();
+                    Connected?.Invoke(this, EventArgs.Empty);
+                    _isConnected = true;
+                    // A fresh token source per connection; the old one is cancelled on disconnect
+                    // and cannot be reused.
+                    EventStreamTokenSource = new CancellationTokenSource();
+                    // The event stream runs in the background; when it ends or fails by itself
+                    // RunAsync marks the connection lost.
+                    RunAsync(EventStreamTokenSource.Token).GetAwaiter();
+                    return true;
+                }
+                else
+                {
+                    return false;
+                }
             }
-            else
+            finally
             {
-                return false;
+                _connectLock.Release();
             }
         }
 
@@ -98,8 +109,10 @@ namespace COMServer.Analytics.AnalyticServer
 
         public void Disconnect()
         {
-            // Cancels LifeTime only; the event stream uses EventStreamTokenSource.
+            // Stops the health check and the event stream; ConnectAsync starts a new stream.
             LifeTime.Cancel();
+            EventStreamTokenSource.Cancel();
+            _isConnected = false;
         }
 
         private async Task CheckActiveConnectionAsync(CancellationToken cancellationToken)
@@ -186,6 +199,12 @@ namespace COMServer.Analytics.AnalyticServer
             finally
             {
                 reader.EventReceived -= OnEventReceived;
+                // A stream that ends or fails without being cancelled has lost the connection.
+                if (!cancellationToken.IsCancellationRequested)
+                {
+                    _isConnected = false;
+                    Disconnected?.Invoke(this, EventArgs.Empty);
+                }
             }
         }
 
