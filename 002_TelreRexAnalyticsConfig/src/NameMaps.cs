@@ -132,9 +132,6 @@ namespace TelreRex.Analytics.Config
         public const string CarFromCountryTrigger = "CarFromCountryTrigger";
         public const string NoFaceMaskTrigger = "NoFaceMaskTrigger";
         public const string HumanInDangerTrigger = "HumanInDangerTrigger";
-        /// <summary>
-        /// This tag has no entry in TypeMap, so TryGetType never returns a type for it.
-        /// </summary>
         public const string MinObjectViolatedTrigger = "MinObjectViolatedTrigger";
         public const string MaxObjectViolatedTrigger = "MaxObjectViolatedTrigger";
         public const string ObstacleAppearedTrigger = "ObstacleAppearedTrigger";
@@ -188,6 +185,7 @@ namespace TelreRex.Analytics.Config
             [ typeof( CarFromCountryTrigger ) ] = CarFromCountryTrigger,
             [ typeof( NoFaceMaskTrigger ) ] = NoFaceMaskTrigger,
             [ typeof( HumanInDangerTrigger ) ] = HumanInDangerTrigger,
+            [ typeof( MinObjectViolatedTrigger ) ] = MinObjectViolatedTrigger,
             [ typeof( MaxObjectViolatedTrigger ) ] = MaxObjectViolatedTrigger,
             [ typeof( ObstacleAppearedTrigger ) ] = ObstacleAppearedTrigger,
             [ typeof( ObstacleDisappearedTrigger ) ] = ObstacleDisappearedTrigger,

@@ -42,6 +42,7 @@ namespace TelreRex.Analytics.Core
     public class CarFromCountryTrigger : IAutomationTrigger { }
     public class NoFaceMaskTrigger : IAutomationTrigger { }
     public class HumanInDangerTrigger : IAutomationTrigger { }
+    public class MinObjectViolatedTrigger : IAutomationTrigger { }
     public class MaxObjectViolatedTrigger : IAutomationTrigger { }
     public class ObstacleAppearedTrigger : IAutomationTrigger { }
     public class ObstacleDisappearedTrigger : IAutomationTrigger { }

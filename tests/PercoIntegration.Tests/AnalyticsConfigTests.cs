@@ -33,6 +33,7 @@ namespace PercoIntegration.Tests
             });
             channel.Detectors.Add(new FaceDetectorSettings());
             channel.Triggers.Add(new LineCrossedInTrigger());
+            channel.Triggers.Add(new MinObjectViolatedTrigger());
             channel.Actions.Add(new RaiseEventAction());
             clone.Channels[3] = channel;
 
@@ -49,7 +50,8 @@ namespace PercoIntegration.Tests
             Assert.Equal(new SizeF(5, 6), line.MinObjectSize);
             Assert.Equal(new byte[,] { { 1, 2, 3 }, { 4, 5, 6 } }, line.Mask);
             Assert.IsType<FaceDetectorSettings>(reloaded.Detectors[1]);
-            Assert.IsType<LineCrossedInTrigger>(Assert.Single(reloaded.Triggers));
+            Assert.IsType<LineCrossedInTrigger>(reloaded.Triggers[0]);
+            Assert.IsType<MinObjectViolatedTrigger>(reloaded.Triggers[1]);
             Assert.IsType<RaiseEventAction>(Assert.Single(reloaded.Actions));
         }
 
@@ -60,7 +62,7 @@ namespace PercoIntegration.Tests
             Directory.CreateDirectory(ConfigDir(home));
             File.WriteAllText(Path.Combine(ConfigDir(home), "server_config.json"),
                 "{ \"Channels\": { \"1\": { \"Detectors\": [ { \"DetectorType\": \"Unknown\" }, { } ]," +
-                " \"Triggers\": [ { \"TriggerType\": \"MinObjectViolatedTrigger\" } ], \"Actions\": [ { } ] } } }");
+                " \"Triggers\": [ { \"TriggerType\": \"Unknown\" } ], \"Actions\": [ { } ] } } }");
 
             var channel = new AppConfiguration().CurrentConfiguration.Channels[1];
 
