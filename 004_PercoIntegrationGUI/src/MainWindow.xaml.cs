@@ -63,7 +63,7 @@ namespace PercoIntegrationGUI
             // On Windows this resolves to
             // ProgramData\Torlarex\PercoIntegration\server_config.json, and otherwise under the
             // Home variable. A missing file throws.
-            var serverConfigPath = Path.Combine(Path.Combine(Environment.GetEnvironmentVariable(RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? "ProgramData" : "Home"), "Torlarex", "PercoIntegration"), "server_config.json");
+            var serverConfigPath = Path.Combine(Path.Combine(Environment.GetEnvironmentVariable(RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? "ProgramData" : "HOME"), "Torlarex", "PercoIntegration"), "server_config.json");
             _serverConfig = JsonConvert.DeserializeObject<ServerConfig>(File.ReadAllText(serverConfigPath));
         }
 

@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using Xunit;
 
-// Each test points HOME (or Home) at a folder of its own, and the variables are process-wide.
+// Each test points HOME at a folder of its own, and the variables are process-wide.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace PercoIntegration.Tests

@@ -43,7 +43,7 @@ namespace PercoIntegration.Configuration
         {
             Logger = logger ?? throw new ArgumentNullException(nameof(logger));
 
-            var programDataPlatform = RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? "ProgramData" : "Home";
+            var programDataPlatform = RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? "ProgramData" : "HOME";
             var programDataPath = Path.Combine(Environment.GetEnvironmentVariable(programDataPlatform), "Torlarex", $"PercoIntegration");
 
             ConfigFileName = Path.Combine(programDataPath, "server_config.json");
