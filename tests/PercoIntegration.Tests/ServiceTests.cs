@@ -15,7 +15,7 @@ using Gui = PercoIntegrationGUI;
 namespace PercoIntegration.Tests
 {
     /// <summary>
-    /// The service as its Program.Main starts it, with Home at a temporary folder, against the
+    /// The service as its Program.Main starts it, with HOME at a temporary folder, against the
     /// analytics server stand-in.
     /// </summary>
     public class ServiceTests : IClassFixture<AnalyticsStandIn>
@@ -32,7 +32,7 @@ namespace PercoIntegration.Tests
 
         private static RunningProgram StartService(TempHome home, string staffFile = "") =>
             new RunningProgram("003_COMServer/src/PercoIntegration", "PercoIntegration", "",
-                new Dictionary<string, string> { ["Home"] = home.Path, ["PERCO_STAFF_XML"] = staffFile });
+                new Dictionary<string, string> { ["HOME"] = home.Path, ["PERCO_STAFF_XML"] = staffFile });
 
         /// <summary>
         /// Starts the service on a free port, with the settings the window would save.
@@ -70,6 +70,19 @@ namespace PercoIntegration.Tests
             Assert.True(second.Process.WaitForExit(30000));
             Assert.NotEqual(0, second.Process.ExitCode);
             Assert.Contains(nameof(MutexIsOwnedException), second.Log);
+        }
+
+        [Fact]
+        public void AServiceWhoseWebApiCannotStartExits()
+        {
+            using var home = new TempHome();
+            Directory.CreateDirectory(Path.GetDirectoryName(ConfigFile(home)));
+            File.WriteAllText(ConfigFile(home), JsonConvert.SerializeObject(new Gui.ServerConfig { WebApiPort = _standIn.Port }));
+            using var service = StartService(home);
+
+            Assert.True(service.Process.WaitForExit(30000), service.Log);
+            Assert.Equal(1, service.Process.ExitCode);
+            Assert.Contains("Unhandled exception! System.AggregateException", service.Log);
         }
 
         [Fact]
@@ -131,6 +144,12 @@ namespace PercoIntegration.Tests
             using (service)
             {
                 Assert.False(JsonConvert.DeserializeObject<bool>(await client.GetStringAsync("perco/synchronize_db")));
+
+                // A photo that is no picture fails the run, and the service lets go of its file.
+                File.WriteAllText(staffFile, $@"<staff><employee id_internal=""101"" first_name=""Ivan"" last_name=""Petrov""
+  middle_name="""" path_photo=""{staffFile}""/></staff>");
+                Assert.False(JsonConvert.DeserializeObject<bool>(await client.GetStringAsync("perco/synchronize_db")));
+                File.Open(staffFile, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
 
                 File.WriteAllText(staffFile, $@"<staff>
   <employee id_internal=""101"" first_name=""Ivan"" last_name=""Petrov"" middle_name=""Sergeevich"" path_photo=""{home.Path}/101.png"">

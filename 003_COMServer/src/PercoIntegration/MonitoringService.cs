@@ -62,8 +62,13 @@ namespace PercoIntegration
 		public void Start()
 		{
 			// Runs on a worker thread because Build blocks; returning at once lets the service
-			// report it started.
-			Task.Run(() => new ApiService(InitLogging).Build());
+			// report it started. A service whose web API fails writes why and exits.
+			Task.Run(() => new ApiService(InitLogging).Build())
+				.ContinueWith(task =>
+				{
+					Console.WriteLine($"Unhandled exception! {task.Exception}");
+					Environment.Exit(1);
+				}, TaskContinuationOptions.OnlyOnFaulted);
 		}
 
 		public void Stop()

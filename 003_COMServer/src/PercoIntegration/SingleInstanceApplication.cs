@@ -51,6 +51,7 @@ namespace PercoIntegration
 
 			catch (TimeoutException ex)
 			{
+				_mutex.Dispose();
 				throw new MutexIsOwnedException(ex);
 			}
 		}

@@ -255,10 +255,13 @@ namespace PercoIntegration.Services
             return personIds;
         }
 
+        /// <summary>
+        /// The id_internal that GetClassSource keeps in the first four bytes of SourceData.
+        /// </summary>
         private static string Parse(PersonData person)
         {
-            return person.ClassSource?.SourceData is { } sourceData
-                ? Encoding.UTF8.GetString(sourceData)
+            return person.ClassSource?.SourceData is { Length: >= 4 } sourceData
+                ? BitConverter.ToInt32(sourceData, 0).ToString()
                 : default;
         }
 
@@ -336,8 +339,8 @@ namespace PercoIntegration.Services
                 return null;
             }
 
-            var fs = new FileStream(path, FileMode.Open);
-            var image = Image.FromStream(fs);
+            using var fs = new FileStream(path, FileMode.Open);
+            using var image = Image.FromStream(fs);
             var converter = new ImageConverter();
             var photoBytes = (byte[]) converter.ConvertTo(image, typeof(byte[]));
             fs.Close();
