@@ -62,7 +62,7 @@ namespace PercoIntegrationGUI
         {
             // On Windows this resolves to
             // ProgramData\Torlarex\PercoIntegration\server_config.json, and otherwise under the
-            // Home variable. A missing file throws.
+            // HOME variable. A missing file throws.
             var serverConfigPath = Path.Combine(Path.Combine(Environment.GetEnvironmentVariable(RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? "ProgramData" : "HOME"), "Torlarex", "PercoIntegration"), "server_config.json");
             _serverConfig = JsonConvert.DeserializeObject<ServerConfig>(File.ReadAllText(serverConfigPath));
         }
@@ -71,7 +71,7 @@ namespace PercoIntegrationGUI
         {
             ChannelInfo = await GetChannelsInfo().ConfigureAwait(false);
             ChannelNames = ChannelInfo.Select(x => x.Name).ToList();
-            // The result is null when the config has no ChannelBinder list. SelectedChannel stays
+            // The list is empty when the config has no ChannelBinder list. SelectedChannel stays
             // null when a stored ChannelIndex matches no current channel.
             _channelBinding = _serverConfig?.ChannelBinder?.Select(x => new ChannelBinding
             {
@@ -79,7 +79,7 @@ namespace PercoIntegrationGUI
                 ReaderName = x.ReaderName,
                 SelectedChannel = ChannelInfo.FirstOrDefault(i => i.Index == x.ChannelIndex)?.Name,
                 SelectedChannelId = x.ChannelIndex
-            }).ToList();
+            }).ToList() ?? new List<ChannelBinding>();
         }
 
         private async Task<IReadOnlyList<ChannelInfo>> GetChannelsInfo()
@@ -215,28 +215,47 @@ namespace PercoIntegrationGUI
             return (T)parent;
         }
 
+        /// <summary>
+        /// Invalid settings, a refused save or an unreachable service are shown in a message box;
+        /// the window stays open.
+        /// </summary>
         private async void OnSave(object sender, RoutedEventArgs e)
         {
-            // Change detection compares the JSON of the loaded analytics settings with the JSON of
-            // the current fields, so any difference in host, port, login or password counts.
-            var analyticsServerRaw = JsonConvert.SerializeObject(_serverConfig?.AnalyticServer);
-            var analyticsServer = new AnalyticServerSettings(AnalyticsHost, AnalyticsPort, AnalyticsLogin, AnalyticsPassword);
-            var analyticsServerChanged = JsonConvert.SerializeObject(analyticsServer) != analyticsServerRaw;
-            await SaveSettingsAsync(analyticsServerChanged).ConfigureAwait(false);
-
-            // After a changed analytics server is saved, the config is reread and the channel list
-            // fetched again, because channel names and indexes may now be different.
-            if (analyticsServerChanged)
+            try
             {
-                SetServerConfig();
-                await SetChannelInfo().ConfigureAwait(false);
-                AddNewChannel();
+                // Change detection compares the JSON of the loaded analytics settings with the JSON
+                // of the current fields, so any difference in host, port, login or password counts.
+                var analyticsServerRaw = JsonConvert.SerializeObject(_serverConfig?.AnalyticServer);
+                var analyticsServer = new AnalyticServerSettings(AnalyticsHost, AnalyticsPort, AnalyticsLogin, AnalyticsPassword);
+                var analyticsServerChanged = JsonConvert.SerializeObject(analyticsServer) != analyticsServerRaw;
+                if (!await SaveSettingsAsync(analyticsServerChanged).ConfigureAwait(false))
+                    throw new Exception("The settings were not saved!");
+
+                // After a changed analytics server is saved, the config is reread and the channel
+                // list fetched again, because channel names and indexes may now be different.
+                if (analyticsServerChanged)
+                {
+                    SetServerConfig();
+                    await SetChannelInfo().ConfigureAwait(false);
+                    AddNewChannel();
+                }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message);
             }
         }
 
         private async void OnSynchronizeDB(object sender, RoutedEventArgs e)
         {
-            await GetResponseAsync<bool>($"http://localhost:{_serverConfig.WebApiPort}/perco/synchronize_db").ConfigureAwait(false);
+            try
+            {
+                await GetResponseAsync<bool>($"http://localhost:{_serverConfig.WebApiPort}/perco/synchronize_db").ConfigureAwait(false);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message);
+            }
         }
 
         private async Task<bool> SaveSettingsAsync(bool analyticsServerChanged)
@@ -247,6 +266,7 @@ namespace PercoIntegrationGUI
                 throw new Exception("Invalid settings!");
             }
 
+            // A row with no channel chosen binds nothing and is not saved.
             var config = new ServerConfig
             {
                 AnalyticServer = new AnalyticServerSettings(AnalyticsHost, AnalyticsPort, AnalyticsLogin, AnalyticsPassword),
@@ -254,7 +274,7 @@ namespace PercoIntegrationGUI
                  ChannelBinder =
                              analyticsServerChanged
                                      ? new List<ChannelBinder>()
-                                     : ChannelBind.Select(x => new ChannelBinder
+                                     : ChannelBind.Where(x => x.SelectedChannel != null).Select(x => new ChannelBinder
                                              {
                                                      ChannelIndex = ChannelInfo.First(i => i.Name == x.SelectedChannel).Index,
                                                      ReaderName = x.ReaderName
