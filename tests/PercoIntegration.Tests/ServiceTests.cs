@@ -31,7 +31,7 @@ namespace PercoIntegration.Tests
         private static string ConfigFile(TempHome home) => Path.Combine(home.Path, "Torlarex", "PercoIntegration", "server_config.json");
 
         private static RunningProgram StartService(TempHome home, string staffFile = "") =>
-            new RunningProgram("003_COMServer/src/PercoIntegration", "PercoIntegration", "",
+            new RunningProgram("src/PercoIntegration", "PercoIntegration", "",
                 new Dictionary<string, string> { ["HOME"] = home.Path, ["PERCO_STAFF_XML"] = staffFile });
 
         /// <summary>
