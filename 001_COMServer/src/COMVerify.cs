@@ -92,14 +92,14 @@ namespace COMServer
                     return 0;
                 }
 
-                var classSource = this.Server.GetPerson(ev.PersonID).GetAwaiter().GetResult();
-                if (classSource.ClassSource == null)
+                var person = this.Server.GetPerson(ev.PersonID).GetAwaiter().GetResult();
+                if (person.ClassSource == null)
                 {
                     ADenyReason = "Персона не привязана к Perco";
                     return 0;
                 }
 
-                if (Parse(classSource)!= AIdentifier)
+                if (Parse(person)!= AIdentifier)
                     ADenyReason = "Личность не подтверждена";
 
                 return 0;
@@ -124,10 +124,9 @@ namespace COMServer
             // Waits two seconds less than requested, or 2 s when the request is 2 or less or null.
             // For example, 10 gives 8 s, 3 gives 1 s and null gives 2 s.
             var timeOut = Convert.ToDouble(aTimeOut > 2 ? aTimeOut - 2 : 2);
-            var percoEvent = await this.EventPusher
-                                        .Observe(channelID, TimeSpan.FromSeconds(timeOut), _ct)
-                                        .ConfigureAwait(false);
-            return percoEvent;
+            return await this.EventPusher
+                             .Observe(channelID, TimeSpan.FromSeconds(timeOut), _ct)
+                             .ConfigureAwait(false);
         }
 
         #region IDispatch
@@ -143,7 +142,7 @@ namespace COMServer
         {
             // Only the first requested name is mapped; any other name leaves rgDispId unchanged.
             if (names[0] == "Verify")
-                rgDispId[0] = 123;
+                rgDispId[0] = ICOMVerify.VerifyDispId;
         }
 
         public void Invoke(int dispIdMember,
@@ -156,24 +155,24 @@ namespace COMServer
             IntPtr puArgErr)
         {
             // Other dispatch ids return without running anything or setting a result.
-            if (dispIdMember != 123)
+            if (dispIdMember != ICOMVerify.VerifyDispId)
                 return;
 
             // DISPPARAMS holds arguments in reverse order, so index 5 is the first argument
             // (AIdentifier) and index 0 the last (AErrorMessage). Exactly six positional arguments
             // are expected.
-            var paramss = Marshal.GetObjectsForNativeVariants(pDispParams.rgvarg, pDispParams.cArgs);
+            var parameters = Marshal.GetObjectsForNativeVariants(pDispParams.rgvarg, pDispParams.cArgs);
 
-            var denyReason = paramss[1]?.ToString();
-            var errorMessage = paramss[0]?.ToString();
+            var denyReason = parameters[1]?.ToString();
+            var errorMessage = parameters[0]?.ToString();
 
             // "as int?" yields null for a variant that is not a boxed int, such as a short or
             // double; such a value is passed as 0, so the timeout falls back to 2 s.
             var result = this.Verify(
-                           paramss[5]?.ToString(),
-                           paramss[4] as int? ?? 0,
-                           paramss[3]?.ToString(),
-                           paramss[2] as int? ?? 0,
+                           parameters[5]?.ToString(),
+                           parameters[4] as int? ?? 0,
+                           parameters[3]?.ToString(),
+                           parameters[2] as int? ?? 0,
                            ref denyReason!,
                            ref errorMessage!);
 
@@ -188,7 +187,7 @@ namespace COMServer
         /// <summary>
         /// VT_BYREF (0x4000) combined with VT_VARIANT (0x000C).
         /// </summary>
-        const VarEnum VT_BYREF_VARIANT = (VarEnum)0x400C;
+        const VarEnum VT_BYREF_VARIANT = VarEnum.VT_BYREF | VarEnum.VT_VARIANT;
         const VarEnum VT_TYPEMASK = (VarEnum)0xFFF;
         const VarEnum VT_BYREF_TYPEMASK = (VarEnum)0x4FFF;
 

@@ -21,7 +21,7 @@ namespace COMServer
         /// VT_BYREF (0x4000) combined with VT_VARIANT (12); the next two masks keep the type bits
         /// without and with the byref flag.
         /// </summary>
-        private const VarEnum VT_BYREF_VARIANT = (VarEnum)16396;
+        private const VarEnum VT_BYREF_VARIANT = VarEnum.VT_BYREF | VarEnum.VT_VARIANT;
         private const VarEnum VT_TYPEMASK = (VarEnum)4095;
         private const VarEnum VT_BYREF_TYPEMASK = (VarEnum)20479;
         private IServerProvider ServerProvider { get; set; }
@@ -160,7 +160,7 @@ namespace COMServer
         {
             if (names[0] == nameof(Verify))
             {
-                rgDispId[0] = 123;
+                rgDispId[0] = ICOMVerify.VerifyDispId;
             }
         }
 
@@ -170,8 +170,7 @@ namespace COMServer
         /// </summary>
         private unsafe void UpdateParameters(ref DISPPARAMS pDispParams, string aDenyReason, string aErrorMessage)
         {
-            var p = pDispParams.cArgs;
-            var span = new Span<Variant>(pDispParams.rgvarg.ToPointer(), p);
+            var span = new Span<Variant>(pDispParams.rgvarg.ToPointer(), pDispParams.cArgs);
             GetVariant(ref span[0]).CopyFromIndirect(aErrorMessage);
             GetVariant(ref span[1]).CopyFromIndirect(aDenyReason);
         }

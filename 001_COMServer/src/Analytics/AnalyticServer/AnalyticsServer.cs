@@ -110,10 +110,9 @@ namespace COMServer.Analytics.AnalyticServer
         /// </summary>
         public async Task<PersonData> GetPerson(string personID)
         {
-            var myCancelationToken = new CancellationTokenSource();
-            myCancelationToken.CancelAfter(Timeout);
-            var result = await HttpService.FaceRecognition.GetPersonAsync(personID, ServerParameter, myCancelationToken.Token);
-            return result;
+            var timeoutToken = new CancellationTokenSource();
+            timeoutToken.CancelAfter(Timeout);
+            return await HttpService.FaceRecognition.GetPersonAsync(personID, ServerParameter, timeoutToken.Token);
         }
 
         /// <summary>
@@ -175,7 +174,7 @@ namespace COMServer.Analytics.AnalyticServer
 
         private async Task GetChannelsAsync()
         {
-            var requestParametersTest = new RequestParameters
+            var channelInfoRequest = new RequestParameters
             {
                 ServerAddress = RealUri,
                 User = new ServerUser(Credential.Login, Credential.Password),
@@ -186,7 +185,7 @@ namespace COMServer.Analytics.AnalyticServer
                 var token = new CancellationTokenSource();
                 token.CancelAfter(Timeout);
                 var analyticsChannels =
-                    await HttpService.Channels.GetAnalyticsChannelsInfoAsync(requestParametersTest, token.Token);
+                    await HttpService.Channels.GetAnalyticsChannelsInfoAsync(channelInfoRequest, token.Token);
                 // Channels are appended, so each successful connect adds to the list already held.
                 _channelInfo.AddRange(analyticsChannels);
             }
@@ -232,9 +231,9 @@ namespace COMServer.Analytics.AnalyticServer
             if (ev is not FaceIdentifiedEvent parsedEvent)
                 return;
 
-            var readerName = _channelInfo.FirstOrDefault(x => x.Index == parsedEvent.ChannelID)?.Source;
+            var source = _channelInfo.FirstOrDefault(x => x.Index == parsedEvent.ChannelID)?.Source;
 
-            var marker = readerName is not null ? MarkerConverter.ConvertMarker(readerName!) : String.Empty;
+            var marker = source is not null ? MarkerConverter.ConvertMarker(source!) : String.Empty;
             var velvivikEvent = new Analytics.Events.VelvivikEvent(parsedEvent.Event)
             {
                 ChannelId = parsedEvent.ChannelID,

@@ -67,7 +67,7 @@ namespace COMServer.Analytics.Events
 
         public EventSubscription WithTimeout(TimeSpan timeout)
         {
-            Task.Run(async () =>
+            _ = Task.Run(async () =>
             {
                 while (true)
                 {
@@ -80,7 +80,7 @@ namespace COMServer.Analytics.Events
                     if (Interlocked.Exchange(ref _eventCount, 0) < 1)
                         _channel.Writer.TryWrite(null);
                 }
-            }, _ct).GetAwaiter();
+            }, _ct);
 
             return this;
         }

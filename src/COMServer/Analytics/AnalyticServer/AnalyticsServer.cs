@@ -54,13 +54,12 @@ namespace COMServer.Analytics.AnalyticServer
 
         private RequestParameters Setup()
         {
-            var parameter = new RequestParameters
+            return new RequestParameters
             {
                 ServerAddress = RealUri,
                 User = new ServerUser(Credential.Login, Credential.Password),
                 Timeout = Timeout
             };
-            return parameter;
         }
 
         public async Task<bool> ConnectAsync(CancellationToken cancellationToken)
@@ -71,12 +70,11 @@ namespace COMServer.Analytics.AnalyticServer
             {
                 // Connects only when the server answers and no connection is active, so a repeat
                 // call returns false.
-                if(await CheckAsync() && _isConnected == false)
+                if(await CheckAsync() && !_isConnected)
                 {
                     // Channels must load before RunAsync, since the stream filter and source lookup
                     // are built from them.
                     await GetChannelsAsync();
-                        new ServerConnectedEventArgs();
                     Connected?.Invoke(this, EventArgs.Empty);
                     _isConnected = true;
                     // A fresh token source per connection; the old one is cancelled on disconnect
@@ -84,7 +82,7 @@ namespace COMServer.Analytics.AnalyticServer
                     EventStreamTokenSource = new CancellationTokenSource();
                     // The event stream runs in the background; when it ends or fails by itself
                     // RunAsync marks the connection lost.
-                    RunAsync(EventStreamTokenSource.Token).GetAwaiter();
+                    _ = RunAsync(EventStreamTokenSource.Token);
                     return true;
                 }
                 else
@@ -100,11 +98,10 @@ namespace COMServer.Analytics.AnalyticServer
 
         public async Task<PersonData> GetPerson(string personID)
         {
-            var timoutToken = new CancellationTokenSource();
+            var timeoutToken = new CancellationTokenSource();
             // GetPerson gives up after the 5-second Timeout.
-            timoutToken.CancelAfter(Timeout);
-            var person = await HttpService.FaceRecognition.GetPersonAsync(personID, ServerParameter, timoutToken.Token);
-            return person;
+            timeoutToken.CancelAfter(Timeout);
+            return await HttpService.FaceRecognition.GetPersonAsync(personID, ServerParameter, timeoutToken.Token);
         }
 
         public void Disconnect()
@@ -123,12 +120,11 @@ namespace COMServer.Analytics.AnalyticServer
 
                 // Health is checked every 10 seconds only while connected; a failed check stops
                 // the stream and raises Disconnected.
-                if (_isConnected != false)
+                if (_isConnected)
                 {
                     var isActive = await CheckAsync();
                     if (!isActive)
                     {
-                            new ServerDisconnectedEventArgs();
                         EventStreamTokenSource.Cancel();
                         _isConnected = false;
                         Disconnected?.Invoke(this, EventArgs.Empty);
@@ -139,7 +135,7 @@ namespace COMServer.Analytics.AnalyticServer
 
         private async Task<bool> CheckAsync()
         {
-            RequestParameters serverInfo = new RequestParameters
+            RequestParameters parameters = new RequestParameters
             {
                 ServerAddress = RealUri,
                 User = new ServerUser(Credential.Login, Credential.Password),
@@ -148,11 +144,11 @@ namespace COMServer.Analytics.AnalyticServer
 
             try
             {
-                var checkServerTimeoutToken = new CancellationTokenSource();
-                checkServerTimeoutToken.CancelAfter(Timeout);
+                var timeoutToken = new CancellationTokenSource();
+                timeoutToken.CancelAfter(Timeout);
                 // Any response counts as alive; every exception, including the 5-second timeout,
                 // means down.
-                await HttpService.Server.GetServerInfoAsync(serverInfo, checkServerTimeoutToken.Token);
+                await HttpService.Server.GetServerInfoAsync(parameters, timeoutToken.Token);
                 return true;
             }
             catch (Exception)
@@ -171,9 +167,9 @@ namespace COMServer.Analytics.AnalyticServer
             };
             try
             {
-                var checkServerTimeoutToken = new CancellationTokenSource();
-                checkServerTimeoutToken.CancelAfter(Timeout);
-                var channelInfo = await HttpService.Channels.GetAnalyticsChannelsInfoAsync(channelInfoRequest, checkServerTimeoutToken.Token);
+                var timeoutToken = new CancellationTokenSource();
+                timeoutToken.CancelAfter(Timeout);
+                var channelInfo = await HttpService.Channels.GetAnalyticsChannelsInfoAsync(channelInfoRequest, timeoutToken.Token);
                 // Appends without clearing, so each successful connect adds the channel list
                 // again; lookups take the first match by Index.
                 _channelInfo.AddRange(channelInfo);
@@ -238,7 +234,7 @@ namespace COMServer.Analytics.AnalyticServer
         {
             // Subscribes every known channel to face identification only, without pictures, to
             // keep events small.
-            EventsStreamFilter filter = new EventsStreamFilter
+            return new EventsStreamFilter
             {
                 ChannelFilters = _channelInfo.Select(ch => new ChannelFilter
                 {
@@ -254,7 +250,6 @@ namespace COMServer.Analytics.AnalyticServer
                     },
                 }).ToList()
             };
-            return filter;
         }
     }
 }

@@ -48,8 +48,8 @@ namespace COMServer.Analytics.AnalyticServer
 		{
 			// The file is read again on every call, so edits to it are seen by later calls; a
 			// missing file throws.
-			using var r = new StreamReader(ConfigFileName);
-			var json = r.ReadToEnd();
+			using var reader = new StreamReader(ConfigFileName);
+			var json = reader.ReadToEnd();
 			var settings = JsonConvert.DeserializeObject<ServerConfig>(json);
 			return settings.AnalyticServer;
 		}
@@ -59,8 +59,8 @@ namespace COMServer.Analytics.AnalyticServer
 		/// </summary>
 		public List<ChannelBinder> GetChannelBinderSettings()
 		{
-			using var r = new StreamReader(ConfigFileName);
-			var json = r.ReadToEnd();
+			using var reader = new StreamReader(ConfigFileName);
+			var json = reader.ReadToEnd();
 			var settings = JsonConvert.DeserializeObject<ServerConfig>(json);
 			return settings.ChannelBinder;
 		}

@@ -40,7 +40,7 @@ namespace COMServer.Analytics.Events
         /// </summary>
         public EventSubscription WithTimeout(TimeSpan timeout)
         {
-            Task.Run(async () =>
+            _ = Task.Run(async () =>
             {
                 while (true)
                 {
@@ -53,7 +53,7 @@ namespace COMServer.Analytics.Events
                     }
                 }
                 // ReSharper disable once FunctionNeverReturns
-            }, _ct).GetAwaiter();
+            }, _ct);
             return this;
         }
 
