@@ -50,7 +50,7 @@ namespace PercoIntegration
 			if (e.ExceptionObject is Exception exception)
 				Console.WriteLine($"Unhandled exception! {exception}");
 			else
-				Console.WriteLine($"Unhandled exception!");
+				Console.WriteLine("Unhandled exception!");
 		}
 
 		public static int Main(string[] args)

@@ -44,7 +44,7 @@ namespace PercoIntegration.Configuration
             Logger = logger ?? throw new ArgumentNullException(nameof(logger));
 
             var programDataPlatform = RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? "ProgramData" : "HOME";
-            var programDataPath = Path.Combine(Environment.GetEnvironmentVariable(programDataPlatform), "Torlarex", $"PercoIntegration");
+            var programDataPath = Path.Combine(Environment.GetEnvironmentVariable(programDataPlatform), "Torlarex", "PercoIntegration");
 
             ConfigFileName = Path.Combine(programDataPath, "server_config.json");
             BackupConfigFileName = Path.Combine(programDataPath, "server_config_backup.json");
@@ -107,7 +107,7 @@ namespace PercoIntegration.Configuration
             {
                 if (CurrentConfiguration == newConfiguration)
                 {
-                    throw new InvalidOperationException($"Use different object to update configuration!");
+                    throw new InvalidOperationException("Use different object to update configuration!");
                 }
 
                 try

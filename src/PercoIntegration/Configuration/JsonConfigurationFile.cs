@@ -51,8 +51,7 @@ namespace PercoIntegration.Configuration
     {
         public static T DeepClone<T>(T obj, JsonSerializerSettings settings = default)
         {
-            var tmpObj = JsonConvert.SerializeObject(obj, settings);
-            return JsonConvert.DeserializeObject<T>(tmpObj, settings);
+            return JsonConvert.DeserializeObject<T>(JsonConvert.SerializeObject(obj, settings), settings);
         }
     }
 }

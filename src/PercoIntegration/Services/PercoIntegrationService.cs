@@ -195,8 +195,8 @@ namespace PercoIntegration.Services
             var identifiers = node.selectNodes("identifiers");
             if (identifiers.length > 0)
             {
-                var node1 = identifiers.nextNode();
-                if (node1.firstChild is { } identifierNode)
+                var identifiersNode = identifiers.nextNode();
+                if (identifiersNode.firstChild is { } identifierNode)
                 {
                     keyCard = GetIdentifier(identifierNode);
                 }
@@ -341,10 +341,7 @@ namespace PercoIntegration.Services
             using var fs = new FileStream(path, FileMode.Open);
             using var image = Image.FromStream(fs);
             var converter = new ImageConverter();
-            var photoBytes = (byte[]) converter.ConvertTo(image, typeof(byte[]));
-            fs.Close();
-
-            return photoBytes;
+            return (byte[]) converter.ConvertTo(image, typeof(byte[]));
         }
 
         public async Task<IReadOnlyList<CutChannelInfo>> GetChannelsAsync()
