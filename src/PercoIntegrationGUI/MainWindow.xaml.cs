@@ -89,10 +89,10 @@ namespace PercoIntegrationGUI
             if (_serverConfig?.AnalyticServer == null)
                 return new List<ChannelInfo>();
 
-            var response = await Client.GetAsync($"perco/channels").ConfigureAwait(false);
+            var response = await Client.GetAsync("perco/channels").ConfigureAwait(false);
             if (!response.IsSuccessStatusCode)
             {
-                throw new Exception($"Get channels error");
+                throw new Exception("Get channels error");
             }
 
             var responseContent = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
@@ -341,8 +341,7 @@ namespace PercoIntegrationGUI
             using (var streamReader = new StreamReader(stream))
             {
                 var webContent = await streamReader.ReadToEndAsync();
-                var mes = JsonConvert.DeserializeObject<T>(webContent);
-                return mes;
+                return JsonConvert.DeserializeObject<T>(webContent);
             }
         }
     }
